@@ -1,0 +1,8 @@
+namespace SelraNia.Web.Extensions
+{
+    public enum AppSettingsKeys
+    {
+        MaxUncompressedStreamSize,
+        StreamOperationBufferSize
+    }
+}
