@@ -60,9 +60,9 @@ namespace SelraNia.Web.Extensions.Tests
       [Fact]
       public void ProxyHandlerGetsRequestAndResponseProgressWithItsCallerGuid ()
       {
-         var events = Regex.Matches (run.Output, @"progress ([0-9a-f-]{36}) (Request|Response) (\d+)/(\d+)").Cast<Match> ()
+         string[] events = Regex.Matches (run.Output, @"progress ([0-9a-f-]{36}) (Request|Response) (\d+)/(\d+)").Cast<Match> ()
             .Select (m => m.Groups[1].Value + " " + m.Groups[2].Value).Distinct ().ToArray ();
-         var guids = events.Select (e => e.Split (' ')[0]).Distinct ().ToArray ();
+         string[] guids = events.Select (e => e.Split (' ')[0]).Distinct ().ToArray ();
          Assert.Equal (2, guids.Length);
          foreach (string guid in guids)
          {
