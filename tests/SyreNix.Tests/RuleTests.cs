@@ -4,7 +4,6 @@ using System.Net;
 using System.Web.Services;
 using System.Web.Services.Description;
 using System.Web.Services.Protocols;
-using SelraNia.Common.SoapExtension;
 using SelraNia.Web.Extensions.Example;
 using Xunit;
 
