@@ -13,9 +13,9 @@ namespace SelraNia.Web.Extensions
         public static string GetAppSetting(string name)
         {
             if (!IsWebApplication)
-                return (string)System.Web.Configuration.WebConfigurationManager.AppSettings[name];
+                return System.Web.Configuration.WebConfigurationManager.AppSettings[name];
             else
-                return (string)System.Configuration.ConfigurationManager.AppSettings[name];
+                return System.Configuration.ConfigurationManager.AppSettings[name];
         }
 
         public static T GetAppSetting<T>(AppSettingsKeys key, T defaultValue)
